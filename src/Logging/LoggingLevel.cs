@@ -1,0 +1,8 @@
+namespace TORBETOR.Logging
+{
+    public enum LoggingLevel
+    {
+        DEBUG,
+        ERROR
+    }
+}
