@@ -120,6 +120,9 @@ namespace TORBETOR.Controls
             }
 
             Value = value;
+            // Clicking the highest lit star leaves Value unchanged, which raises no callback, so the
+            // redraw that lights it again is done here.
+            Invalidate();
         }
 
         private void Invalidate()

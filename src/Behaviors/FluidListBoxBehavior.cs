@@ -151,7 +151,7 @@ namespace TORBETOR.Controls.Behaviors
                     itemsSourceInternal.Insert(currentAction.ItemsToAdd[0].Position, currentAction.ItemsToAdd[0].Value);
                     if (selectedItems.Contains(currentAction.ItemsToAdd[0].Value))
                     {
-                        AssociatedObject.SelectedItems.Add(currentAction.ItemsToAdd[0].Value);
+                        this.SelectItem(currentAction.ItemsToAdd[0].Value);
                     }
                     // The insert pushes every pending removal behind it down one slot, so their
                     // positions must follow or the wrong row would be animated out.
@@ -189,6 +189,19 @@ namespace TORBETOR.Controls.Behaviors
             catch (Exception ex)
             {
                 LoggingManager.Instance.AddLog(LoggingLevel.ERROR, ex.Message + ex.StackTrace);
+            }
+        }
+
+        private void SelectItem(object value)
+        {
+            // SelectedItems can only be changed in the multiple selection modes.
+            if (this.AssociatedObject.SelectionMode == SelectionMode.Single)
+            {
+                this.AssociatedObject.SelectedItem = value;
+            }
+            else
+            {
+                this.AssociatedObject.SelectedItems.Add(value);
             }
         }
 
@@ -285,7 +298,8 @@ namespace TORBETOR.Controls.Behaviors
                 LoggingManager.Instance.AddLog(LoggingLevel.DEBUG, action.Type + " " + action.ItemsToAdd.Count + " " + action.ItemsToRemove.Count);
                 this.currentAction = action;
                 // Reset carries no items, so the internal copy is rebuilt from the source in one
-                // go, without animation.
+                // go, without animation. The source already holds every change queued behind the
+                // reset, so those are dropped rather than applied a second time.
                 if (action.Type == NotifyCollectionChangedAction.Reset)
                 {
                     var source = GetList(ItemsSource);
@@ -295,6 +309,8 @@ namespace TORBETOR.Controls.Behaviors
                         this.itemsSourceInternal.Add(v);
                     }
                     this.AssociatedObject.ItemsSource = this.itemsSourceInternal;
+                    this.actionsFifo.Clear();
+                    this.ExecuteNextAction();
                 }
                 else if (action.Type == NotifyCollectionChangedAction.Replace && action.ItemsToAdd.Count == 1 && action.ItemsToRemove.Count == 1)
                 {
@@ -303,7 +319,7 @@ namespace TORBETOR.Controls.Behaviors
                     this.itemsSourceInternal.Insert(action.ItemsToAdd[0].Position, action.ItemsToAdd[0].Value);
                     if (selectedItems.Contains(currentAction.ItemsToAdd[0].Value))
                     {
-                        AssociatedObject.SelectedItems.Add(currentAction.ItemsToAdd[0].Value);
+                        this.SelectItem(currentAction.ItemsToAdd[0].Value);
                     }
                     this.ExecuteNextAction();
                 }
@@ -421,8 +437,14 @@ namespace TORBETOR.Controls.Behaviors
                     {
                         var handler = notifyCollectionChanged;
                         if (fluidBehavior != null)
+                        {
                             handler.CollectionChanged -=
                                 fluidBehavior.ItemsSource_CollectionChanged;
+                            // Changes still queued or animating belong to the old source; an empty
+                            // current action makes the running animations end their chain.
+                            fluidBehavior.actionsFifo.Clear();
+                            fluidBehavior.currentAction = new Action();
+                        }
                     }
                     
                 }
@@ -448,6 +470,10 @@ namespace TORBETOR.Controls.Behaviors
                         }
                         fluidBehavior.AssociatedObject.ItemsSource = fluidBehavior.itemsSourceInternal; 
                     }
+                }
+                else if (enumerable == null && fluidBehavior != null)
+                {
+                    fluidBehavior.AssociatedObject.ItemsSource = null;
                 }
                 else
                 {
