@@ -435,10 +435,9 @@ namespace TORBETOR.Controls.Behaviors
                     var notifyCollectionChanged = list as INotifyCollectionChanged;
                     if (notifyCollectionChanged != null)
                     {
-                        var handler = notifyCollectionChanged;
                         if (fluidBehavior != null)
                         {
-                            handler.CollectionChanged -=
+                            notifyCollectionChanged.CollectionChanged -=
                                 fluidBehavior.ItemsSource_CollectionChanged;
                             // Changes still queued or animating belong to the old source; an empty
                             // current action makes the running animations end their chain.
@@ -455,11 +454,9 @@ namespace TORBETOR.Controls.Behaviors
                 var newValueINotifyCollectionChanged = iList as INotifyCollectionChanged;
                 if (newValueINotifyCollectionChanged != null)
                 {
-                    var changedNew = newValueINotifyCollectionChanged;
-
                     if (fluidBehavior != null)
                     {
-                        changedNew.CollectionChanged += fluidBehavior.ItemsSource_CollectionChanged;
+                        newValueINotifyCollectionChanged.CollectionChanged += fluidBehavior.ItemsSource_CollectionChanged;
                         // The ListBox is bound to a private copy so rows can stay visible while
                         // sliding out and appear only when their slide-in starts; the bound source
                         // is only watched.
